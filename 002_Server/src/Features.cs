@@ -38,9 +38,10 @@ internal sealed class LicenseManager
 
     private static string ReadMachine()
     {
-        // This is thrown from the constructor, so the manager cannot be built off Windows.
-        if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException();
-        var guid = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Cryptography", "MachineGuid", null) as string;
+        // Off Windows, Linux's own machine id in /etc/machine-id takes the place of MachineGuid.
+        var guid = OperatingSystem.IsWindows()
+            ? Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Cryptography", "MachineGuid", null) as string
+            : File.Exists("/etc/machine-id") ? File.ReadAllText("/etc/machine-id") : null;
         if (string.IsNullOrWhiteSpace(guid)) throw new InvalidOperationException("Windows ana bilgisayar kimliği okunamadı.");
         // The machine code is the first 16 bytes of SHA-256 over a prefix and the normalized GUID,
         // which gives 32 hex characters.

@@ -26,14 +26,11 @@ public class Program
         // Protection keys.
         var dataDir = Environment.GetEnvironmentVariable("STS_DATA_DIR") ?? Path.Combine(AppContext.BaseDirectory, "Veri");
         Directory.CreateDirectory(dataDir);
-        // Key protection below uses DPAPI, which exists only on Windows.
-        if (!OperatingSystem.IsWindows())
-        {
-            throw new PlatformNotSupportedException("BrideRio sunucusu Windows üzerinde çalışır.");
-        }
-        builder.Services.AddDataProtection()
-            .PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(dataDir, "Anahtarlar")))
-            .ProtectKeysWithDpapi();
+        // Key protection below uses DPAPI, which exists only on Windows. Elsewhere the keys stay
+        // unencrypted in Anahtarlar, which is the framework's own behaviour.
+        var keys = builder.Services.AddDataProtection()
+            .PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(dataDir, "Anahtarlar")));
+        if (OperatingSystem.IsWindows()) keys.ProtectKeysWithDpapi();
         builder.Logging.ClearProviders();
         builder.Logging.AddSimpleConsole(o => o.SingleLine = true);
         var db = new Store(Path.Combine(dataDir, "briderio.db"));
