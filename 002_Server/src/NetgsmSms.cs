@@ -10,7 +10,7 @@ internal static class NetgsmGateway
 {
     public static HttpRequestMessage Request(NetgsmConfig config, HttpMethod method, string resource)
     {
-        var request = new HttpRequestMessage(method, "https://api.netgsm.com.tr/sms/rest/v2/" + resource);
+        var request = new HttpRequestMessage(method, (Environment.GetEnvironmentVariable("STS_NETGSM_URL") ?? "https://api.netgsm.com.tr/sms/rest/v2/") + resource);
         request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue(
             "Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(config.Usercode + ":" + config.Password)));
         return request;
