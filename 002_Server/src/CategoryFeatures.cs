@@ -35,17 +35,23 @@ internal static class CategoryFeatures
         // Seeding runs only while the table is empty. Delete never removes the last row, so this
         // runs once per database.
         if (db.ScalarLong("SELECT COUNT(*) FROM categories") > 0) return;
-        // Names already used by tickets or stock are seeded too, so existing records match a
-        // category. INSERT OR IGNORE keeps the first spelling per key, so defaults win.
+        // Names already used by tickets or stock are seeded too. INSERT OR IGNORE keeps the first
+        // spelling per key, so defaults win, and records spelled otherwise take the stored name so
+        // they match their category exactly.
         var names = new[] { "Bilgisayar", "Beyaz eşya", "Elektronik", "Diğer" }
             .Concat(db.Query("SELECT category name FROM tickets UNION SELECT category name FROM stock")
                 .Select(r => (string)r["name"]!));
         db.Write((c, tx) =>
         {
             foreach (var name in names.Where(n => !string.IsNullOrWhiteSpace(n)))
+            {
                 Store.Execute(c, tx,
                     "INSERT OR IGNORE INTO categories(name,normalized,color) VALUES($name,$key,'#4484cf')",
                     ("$name", name.Trim()), ("$key", Key(name)));
+                var stored = DocumentFeatures.One(c, tx, "SELECT name FROM categories WHERE normalized=$key", ("$key", Key(name)))!["name"];
+                Store.Execute(c, tx, "UPDATE tickets SET category=$name WHERE category=$old", ("$name", stored), ("$old", name));
+                Store.Execute(c, tx, "UPDATE stock SET category=$name WHERE category=$old", ("$name", stored), ("$old", name));
+            }
         });
     }
 

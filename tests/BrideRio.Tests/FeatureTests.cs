@@ -136,6 +136,11 @@ public class FeatureTests
         Assert.Equal(3L, moved["ticketCount"]);
         Assert.Equal("phone", moved["icon"]);
         Assert.DoesNotContain(CategoryFeatures.List(host.Db), r => (string)r["name"]! == "Bilgisayar");
+        // Seeding records that spell a default otherwise gives them its stored spelling.
+        host.Db.Execute("DELETE FROM categories; UPDATE tickets SET category=' bilgisayar'; UPDATE stock SET category='ｂｉｌｇｉｓａｙａｒ'");
+        CategoryFeatures.Initialize(host.Db);
+        var seeded = CategoryFeatures.List(host.Db).Single(r => (string)r["name"]! == "Bilgisayar");
+        Assert.Equal((8L, 6L), (seeded["ticketCount"], seeded["stockCount"]));
     }
 
     [Fact]
