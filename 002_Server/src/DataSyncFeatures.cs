@@ -22,6 +22,10 @@ internal static class DataSyncFeatures
                 db.Execute($"CREATE TRIGGER IF NOT EXISTS sync_{entity}_{verb} AFTER {verb} ON {entity} BEGIN INSERT INTO dataChanges(entity,record) VALUES('{entity}',CAST({row}.{id} AS TEXT)); END;");
             }
         }
+        // A deleted payment or refund can no longer lead to its ticket, so its delete also logs the
+        // ticket or payment it belonged to.
+        db.Execute("CREATE TRIGGER IF NOT EXISTS sync_payments_DELETE_ticket AFTER DELETE ON payments BEGIN INSERT INTO dataChanges(entity,record) VALUES('tickets',CAST(OLD.ticketId AS TEXT)); END;");
+        db.Execute("CREATE TRIGGER IF NOT EXISTS sync_paymentRefunds_DELETE_payment AFTER DELETE ON paymentRefunds BEGIN INSERT INTO dataChanges(entity,record) VALUES('payments',CAST(OLD.paymentId AS TEXT)); END;");
     }
     public static void Map(Microsoft.AspNetCore.Builder.WebApplication app, Store db, BackupManager backups, LicenseManager licenses)
     => app.MapGet("/api/data/delta", (long after, Microsoft.AspNetCore.Http.HttpContext ctx) =>
