@@ -161,7 +161,7 @@ CREATE INDEX IF NOT EXISTS ix_secondhand_status_date ON secondHandPurchases(stat
                     ? JsonSerializer.Deserialize<DocumentOptions>(optionJson, Json) ?? new() : new();
                 // The snapshot freezes the business name, options and issuer as they were at
                 // creation. The request id is blanked before storing.
-                var snapshot = JsonSerializer.Serialize(new { number, createdAt = now, business = Convert.ToString(business) ?? "ÖRNEK İŞLETME", options, input = input with { RequestId = "" }, amount = (long)(input.Amount * 100), issuedBy = Convert.ToString(user["name"]) }, Json);
+                var snapshot = JsonSerializer.Serialize(new { number, createdAt = now, business = business as string ?? "ÖRNEK İŞLETME", options, input = input with { RequestId = "" }, amount = (long)(input.Amount * 100), issuedBy = Convert.ToString(user["name"]) }, Json);
                 Store.Execute(c, tx, @"INSERT INTO secondHandPurchases(id,number,requestId,requestHash,createdBy,createdAt,purchaseDate,sellerName,sellerPhone,category,brand,model,serial,amount,snapshot) VALUES($id,$number,$request,$hash,$user,$now,$date,$seller,$phone,$category,$brand,$model,$serial,$amount,$snapshot)",
                     ("$id", id), ("$number", number), ("$request", input.RequestId), ("$hash", hash), ("$user", userId), ("$now", now), ("$date", input.PurchaseDate), ("$seller", input.SellerName), ("$phone", input.SellerPhone), ("$category", input.Category), ("$brand", input.Brand), ("$model", input.Model), ("$serial", input.Serial), ("$amount", (long)(input.Amount * 100)), ("$snapshot", snapshot));
                 // The activity entry is written in the same transaction, so it exists only if the
