@@ -1,15 +1,6 @@
-using System.Collections.Concurrent;
 using System.Data;
 using System.Globalization;
-using System.Net.Http.Json;
-using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
-using System.Threading.RateLimiting;
-using Microsoft.AspNetCore.Authentication;
-using Microsoft.AspNetCore.DataProtection;
-using Microsoft.AspNetCore.ResponseCompression;
-using BrideRio.Licensing;
 
 internal static class AccountFeatures
 {

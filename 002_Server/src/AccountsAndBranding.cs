@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Microsoft.Data.Sqlite;
 
 internal record AccountInput(string Kind, string Name, string? Phone, string? Address, string? Notes, int Version);
 internal record AccountEntryInput(string Kind, decimal Amount, string? Description, string Date, int Version, string RequestId);

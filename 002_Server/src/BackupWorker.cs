@@ -1,5 +1,3 @@
-using Microsoft.Extensions.Hosting;
-
 internal sealed class BackupWorker(BackupManager manager, MaintenanceGate gate,
     Store db) : BackgroundService
 {

@@ -1,5 +1,3 @@
-using Microsoft.AspNetCore.Http.HttpResults;
-using BrideRio.Licensing;
 internal static class DataSyncFeatures
 {
     public const string Tickets = "SELECT t.*,c.name customerName,c.phone customerPhone,u.name technicianName,COALESCE((SELECT SUM(amount) FROM paymentLedger p WHERE p.ticketId=t.id),0) paid FROM tickets t JOIN customers c ON c.id=t.customerId LEFT JOIN users u ON u.id=t.technicianId";

@@ -1,18 +1,6 @@
-using System.Data.Common;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json;
-using System.Threading.RateLimiting;
-using Microsoft.AspNetCore.Http.Features;
-using Microsoft.AspNetCore.ResponseCompression;
-using Microsoft.AspNetCore.StaticFiles;
-using Microsoft.Data.Sqlite;
-using Microsoft.Extensions.Primitives;
-using Microsoft.Win32;
-using BrideRio.Licensing;
-
-#nullable enable
-#pragma warning disable ASPEXP001
 
 internal static class SecondHandFeatures
 {

@@ -1,6 +1,3 @@
-using Microsoft.AspNetCore.Http.HttpResults;
-using System;
-
 /// <summary>
 /// Amount is decimal, so base-ten prices are held exactly; PurchaseDate stays unparsed text.
 /// </summary>

@@ -1,5 +1,3 @@
-using Microsoft.Data.Sqlite;
-
 namespace BrideRio.Server;
 
 internal record Session(long UserId, DateTime Expires, long AuthVersion);
