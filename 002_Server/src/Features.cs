@@ -2,7 +2,6 @@ using Microsoft.Win32;
 using Microsoft.Data.Sqlite;
 using BrideRio.Licensing;
 
-// ===== License =====
 internal record LicenseStatus(
     bool Valid,
     string Message,
@@ -163,8 +162,6 @@ internal sealed class LicenseManager
 }
 
 internal record ActivateLicense(string Key);
-
-// ===== Login appearance =====
 
 internal record LoginAppearanceOptions
 {

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 
-// ---------- data models & DTOs used in routes ----------
 record SettingsInput(string? Business);
 record ThemeInput(string? Theme);
 record AdminPasswordInput(string? NewPassword);
