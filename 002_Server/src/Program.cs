@@ -265,39 +265,24 @@ app.MapPost("/api/auth/logout", (HttpContext ctx) => {
     return Results.Ok(new { ok = true });
 });
 app.MapGet("/api/data", (HttpContext ctx) => {
-    var changeVersion = db.Revision;
-    var appVersion = "0.8.0";
-    var changeToken = db.ScalarLong("SELECT COALESCE(MAX(id),0) FROM dataChanges");
-    var backupEpoch = backups.Epoch;
-    var license = licenses.Status();
-    // Backup status is sent only to admins.
-    var isAdmin = Convert.ToString(((Dictionary<string, object?>)ctx.Items["user"]!)["role"]) == "admin";
-    object? backupStatus = isAdmin ? backups.Status() : null;
-    var categories = CategoryFeatures.List(db);
-    var business = db.One("SELECT value FROM settings WHERE key='business'")?["value"] ?? "BrideRio";
-    var documentOptions = DocumentFeatures.Settings(db);
-    var loginAppearance = LoginAppearanceFeatures.Public(db);
-    var appLogo = AppLogoFeatures.Public(db);
-    var documents = db.Query("SELECT id,number,type,ticketId,issuedAt,recipient FROM documents ORDER BY id DESC");
-    var sms = NetgsmFeatures.PublicStatus(db, smsProtector, ctx);
-    // Theme preferences are per user under the key "theme:<userId>", with "emerald" when none is
-    // stored.
-    var preference = db.One("SELECT value FROM settings WHERE key=$key", ("$key", "theme:" + CurrentUserId(ctx)))?["value"] ?? "emerald";
     return Results.Ok(new {
-        revision = changeVersion,
-        appVersion,
-        cursor = changeToken,
-        epoch = backupEpoch,
-        licenseStatus = license,
-        backupStatus,
-        categories,
-        business,
-        documentSettings = documentOptions,
-        loginAppearance,
-        appLogo,
-        documents,
-        notification = sms,
-        theme = preference,
+        revision = db.Revision,
+        appVersion = "0.8.0",
+        cursor = db.ScalarLong("SELECT COALESCE(MAX(id),0) FROM dataChanges"),
+        epoch = backups.Epoch,
+        licenseStatus = licenses.Status(),
+        // Backup status is sent only to admins.
+        backupStatus = Convert.ToString(((Dictionary<string, object?>)ctx.Items["user"]!)["role"]) == "admin" ? backups.Status() : null,
+        categories = CategoryFeatures.List(db),
+        business = db.One("SELECT value FROM settings WHERE key='business'")?["value"] ?? "BrideRio",
+        documentSettings = DocumentFeatures.Settings(db),
+        loginAppearance = LoginAppearanceFeatures.Public(db),
+        appLogo = AppLogoFeatures.Public(db),
+        documents = db.Query("SELECT id,number,type,ticketId,issuedAt,recipient FROM documents ORDER BY id DESC"),
+        notification = NetgsmFeatures.PublicStatus(db, smsProtector, ctx),
+        // Theme preferences are per user under the key "theme:<userId>", with "emerald" when none
+        // is stored.
+        theme = db.One("SELECT value FROM settings WHERE key=$key", ("$key", "theme:" + CurrentUserId(ctx)))?["value"] ?? "emerald",
         customers = db.Query("SELECT * FROM customers ORDER BY name"),
         tickets = db.Query("SELECT t.*, c.name customerName,c.phone customerPhone,u.name technicianName,COALESCE((SELECT SUM(amount) FROM paymentLedger p WHERE p.ticketId=t.id),0) paid FROM tickets t JOIN customers c ON c.id=t.customerId LEFT JOIN users u ON u.id=t.technicianId ORDER BY t.id DESC"),
         stock = db.Query("SELECT * FROM stock ORDER BY name"),
