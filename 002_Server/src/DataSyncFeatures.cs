@@ -56,34 +56,34 @@ internal static class DataSyncFeatures
             foreach (var id in refunds) payments.Add(-id);
             var stock = ids("stock");
             var documents = ids("documents");
-            var kCustomers = Q("SELECT * FROM customers", "id", customers);
-            var kTickets = Q(Tickets, "t.id", tickets);
-            var kPayments = Q(Payments, "p.id", payments);
-            var kStock = Q("SELECT * FROM stock", "id", stock);
-            var kDocuments = Q("SELECT id,number,type,ticketId,issuedAt,recipient FROM documents", "id", documents);
+            var customerRows = Rows("SELECT * FROM customers", "id", customers);
+            var ticketRows = Rows(Tickets, "t.id", tickets);
+            var paymentRows = Rows(Payments, "p.id", payments);
+            var stockRows = Rows("SELECT * FROM stock", "id", stock);
+            var documentRows = Rows("SELECT id,number,type,ticketId,issuedAt,recipient FROM documents", "id", documents);
             HashSet<long> ids(string entity) => changes.Where(c => (string)c["entity"] == entity).Select(c => long.Parse((string)c["record"])).ToHashSet();
             string Join(IEnumerable<long> ids) => string.Join(',', ids);
             // Requested ids with no row returned are reported as removed.
             long[] gone(HashSet<long> ids, List<Dictionary<string, object?>> rows) => ids.Except(rows.Select(r => Convert.ToInt64(r["id"]))).ToArray();
-            List<Dictionary<string, object?>> Q(string sql, string column, HashSet<long> ids) => ids.Count == 0 ? [] : db.Query($"{sql} WHERE {column} IN ({Join(ids)})");
+            List<Dictionary<string, object?>> Rows(string sql, string column, HashSet<long> ids) => ids.Count == 0 ? [] : db.Query($"{sql} WHERE {column} IN ({Join(ids)})");
             return Results.Ok(new
             {
                 reset = false,
                 revision = current,
                 cursor,
                 epoch = backups.Epoch,
-                customers = kCustomers,
-                tickets = kTickets,
-                payments = kPayments,
-                stock = kStock,
-                documents = kDocuments,
+                customers = customerRows,
+                tickets = ticketRows,
+                payments = paymentRows,
+                stock = stockRows,
+                documents = documentRows,
                 removed = new
                 {
-                    customers = gone(customers, kCustomers),
-                    tickets = gone(tickets, kTickets),
-                    payments = gone(payments, kPayments),
-                    stock = gone(stock, kStock),
-                    documents = gone(documents, kDocuments)
+                    customers = gone(customers, customerRows),
+                    tickets = gone(tickets, ticketRows),
+                    payments = gone(payments, paymentRows),
+                    stock = gone(stock, stockRows),
+                    documents = gone(documents, documentRows)
                 },
                 activity = db.Query("SELECT a.*,u.name userName FROM activity a LEFT JOIN users u ON a.userId=u.id ORDER BY a.id DESC LIMIT 15"),
                 licenseStatus = licenses.Status(),
