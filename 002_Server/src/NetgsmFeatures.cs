@@ -51,8 +51,8 @@ static class NetgsmFeatures
             Admin(ctx);
             // A null Header or Password makes the comparison false, so both must be sent, though
             // Password may be empty. Usercode may be null.
-            var validNumber = (input.Usercode?.Length ?? 0) <= 40 && !(input.Usercode?.Any(char.IsControl) ?? false) && input.Header?.Length <= 11 && !input.Header.Any(char.IsControl) && input.Password?.Length <= 128 && !string.IsNullOrWhiteSpace(input.Template) && input.Template.Length <= 700;
-            if (!validNumber || input.IysFilter is not ("0" or "11" or "12")) throw new DomainError("Netgsm ayarlarını kontrol edin.", 400);
+            var valid = (input.Usercode?.Length ?? 0) <= 40 && !(input.Usercode?.Any(char.IsControl) ?? false) && input.Header?.Length <= 11 && !input.Header.Any(char.IsControl) && input.Password?.Length <= 128 && !string.IsNullOrWhiteSpace(input.Template) && input.Template.Length <= 700;
+            if (!valid || input.IysFilter is not ("0" or "11" or "12")) throw new DomainError("Netgsm ayarlarını kontrol edin.", 400);
             // Optimistic concurrency: the client must echo the Version it loaded.
             var current=Read(db,protector); if (current.Version!=input.Version) throw new DomainError("Ayarlar değiştirildi. Sayfayı yenileyin.",409);
             // An empty password keeps the stored one, because GET only reports hasPassword and
