@@ -230,8 +230,8 @@ internal sealed class BackupManager
             // Pools are cleared so no pooled handle keeps the temporary file or its -wal and -shm
             // files open while they are deleted.
             SqliteConnection.ClearAllPools();
-            foreach (var tx in new[] { "", "-wal", "-shm" })
-                if (File.Exists(temp + tx)) File.Delete(temp + tx);
+            foreach (var suffix in new[] { "", "-wal", "-shm" })
+                if (File.Exists(temp + suffix)) File.Delete(temp + suffix);
         }
     }
 
