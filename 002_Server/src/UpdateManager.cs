@@ -1,58 +1,62 @@
-internal sealed class UpdateManager(Store db, System.Net.Http.HttpClient? client = null)
+using System.Text;
+using System.Text.Json;
+using BrideRio.Licensing;
+
+internal sealed class UpdateManager(Store db, HttpClient? client = null)
 {
     /// <summary>
     /// Cap on the notice body in bytes, enforced both on the declared Content-Length and while
     /// streaming.
     /// </summary>
     private const long MaxManifestBytes = 20000;
-    private static readonly System.Text.Json.JsonSerializerOptions Json = new(System.Text.Json.JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     /// <summary>
     /// Redirects are not followed, so a 3xx reply fails EnsureSuccessStatusCode rather than leaving
     /// the saved HTTPS address.
     /// </summary>
-    private static readonly System.Net.Http.HttpClient Http = new(new System.Net.Http.HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(20) };
-    private readonly System.Threading.SemaphoreSlim checking = new(1);
+    private static readonly HttpClient Http = new(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(20) };
+    private readonly SemaphoreSlim checking = new(1);
     private readonly object sync = new();
     private string? envelope, error, checkedAt;
-    private BrideRio.Licensing.UpdateRelease? release;
+    private UpdateRelease? release;
     private Store store = db;
-    private System.Net.Http.HttpClient? injectedClient = client;
+    private HttpClient? injectedClient = client;
     private UpdateOptions Options()
     {
         // A missing setting means an empty address at version 0.
         var value = store.One("SELECT value FROM settings WHERE key='updateOptions'")?.GetValueOrDefault("value") as string;
-        return value is null ? new("", 0) : System.Text.Json.JsonSerializer.Deserialize<UpdateOptions>(value, Json) ?? new("", 0);
+        return value is null ? new("", 0) : JsonSerializer.Deserialize<UpdateOptions>(value, Json) ?? new("", 0);
     }
     /// <summary>
     /// ctx.Items["user"] must already hold the user dictionary.
     /// </summary>
-    private static void Admin(Microsoft.AspNetCore.Http.HttpContext ctx) { if (Convert.ToString(((System.Collections.Generic.Dictionary<string,object?>)ctx.Items["user"]!)["role"]) != "admin") throw new DomainError("Güncelleme için yönetici yetkisi gerekir.", 403); }
+    private static void Admin(HttpContext ctx) { if (Convert.ToString(((Dictionary<string,object?>)ctx.Items["user"]!)["role"]) != "admin") throw new DomainError("Güncelleme için yönetici yetkisi gerekir.", 403); }
     public object Status()
     {
-        lock (sync) return new { currentVersion = "0.8.0", options = Options(), release, available = release is not null && BrideRio.Licensing.UpdateCodec.IsNewer(release), checkedAt, error, checking = checking.CurrentCount == 0 };
+        lock (sync) return new { currentVersion = "0.8.0", options = Options(), release, available = release is not null && UpdateCodec.IsNewer(release), checkedAt, error, checking = checking.CurrentCount == 0 };
     }
     public void Save(UpdateOptions input)
     {
         var url = (input.ManifestUrl ?? "").Trim();
         if (url.Length > 2000) throw new DomainError("Güncelleme adresi çok uzun.", 400);
-        if (url.Length > 0) try { BrideRio.Licensing.UpdateCodec.HttpsUri(url); } catch (ArgumentException ex) { throw new DomainError(ex.Message, 400); }
+        if (url.Length > 0) try { UpdateCodec.HttpsUri(url); } catch (ArgumentException ex) { throw new DomainError(ex.Message, 400); }
         lock (sync)
         {
             store.Write((c, tx) => {
                 var current = DocumentFeatures.One(c, tx, "SELECT value FROM settings WHERE key='updateOptions'")?.GetValueOrDefault("value") as string;
-                var value = current is null ? new UpdateOptions("", 0) : System.Text.Json.JsonSerializer.Deserialize<UpdateOptions>(current, Json)!;
+                var value = current is null ? new UpdateOptions("", 0) : JsonSerializer.Deserialize<UpdateOptions>(current, Json)!;
                 // Optimistic concurrency: the caller must send the Version it last read, checked
                 // in the same transaction as the write.
                 if (input.Version != value.Version) throw new DomainError("Güncelleme ayarları değişti. Sayfayı yenileyin.", 409);
                 Store.Execute(c, tx,
                     "INSERT INTO settings(key,value) VALUES('updateOptions',$value) ON CONFLICT(key) DO UPDATE SET value=excluded.value",
-                    ("$value", System.Text.Json.JsonSerializer.Serialize(new UpdateOptions(url, value.Version + 1), Json)));
+                    ("$value", JsonSerializer.Serialize(new UpdateOptions(url, value.Version + 1), Json)));
             });
             // Drop any notice verified for the previous address so /ready cannot return it.
             envelope = null; release = null; checkedAt = error = null;
         }
     }
-    public async System.Threading.Tasks.Task Check(System.Threading.CancellationToken token)
+    public async Task Check(CancellationToken token)
     {
         // A zero timeout makes a second concurrent check fail at once with 409 instead of
         // queueing; Status reports this as checking.
@@ -61,11 +65,11 @@ internal sealed class UpdateManager(Store db, System.Net.Http.HttpClient? client
         {
             var options = Options();
             if (string.IsNullOrWhiteSpace(options.ManifestUrl)) throw new ArgumentException("Önce yayıncı HTTPS güncelleme adresini kaydedin.");
-            using var response = await (injectedClient ?? Http).GetAsync(BrideRio.Licensing.UpdateCodec.HttpsUri(options.ManifestUrl), System.Net.Http.HttpCompletionOption.ResponseHeadersRead, token);
+            using var response = await (injectedClient ?? Http).GetAsync(UpdateCodec.HttpsUri(options.ManifestUrl), HttpCompletionOption.ResponseHeadersRead, token);
             response.EnsureSuccessStatusCode();
             if (response.Content.Headers.ContentLength is > MaxManifestBytes) throw new ArgumentException("Güncelleme bildirimi çok büyük.");
             await using var stream = await response.Content.ReadAsStreamAsync(token);
-            using var buffer = new System.IO.MemoryStream();
+            using var buffer = new MemoryStream();
             var bytes = new byte[4096];
             for (int read; (read = await stream.ReadAsync(bytes, token)) > 0;)
             {
@@ -76,8 +80,8 @@ internal sealed class UpdateManager(Store db, System.Net.Http.HttpClient? client
             }
             // A leading BOM and surrounding whitespace are removed before verification, and this
             // trimmed text is what gets handed out as the envelope.
-            var document = System.Text.Encoding.UTF8.GetString(buffer.ToArray()).TrimStart('\uFEFF').Trim();
-            var latest = BrideRio.Licensing.UpdateCodec.Verify(document);
+            var document = Encoding.UTF8.GetString(buffer.ToArray()).TrimStart('\uFEFF').Trim();
+            var latest = UpdateCodec.Verify(document);
             lock (sync)
             {
                 // Save bumps Version on every write, so even re-saving the same address during the
@@ -86,7 +90,7 @@ internal sealed class UpdateManager(Store db, System.Net.Http.HttpClient? client
                 envelope = document; release = latest; error = null; checkedAt = DateTimeOffset.UtcNow.ToString("O");
             }
         }
-        catch (Exception ex) when (ex is ArgumentException or System.Net.Http.HttpRequestException or TaskCanceledException)
+        catch (Exception ex) when (ex is ArgumentException or HttpRequestException or TaskCanceledException)
         {
             // A failed check clears the notice, so /ready answers 409; only ArgumentException
             // messages reach the user.
@@ -94,18 +98,18 @@ internal sealed class UpdateManager(Store db, System.Net.Http.HttpClient? client
         }
         finally { checking.Release(); }
     }
-    public static void Map(Microsoft.AspNetCore.Builder.WebApplication app, UpdateManager updates)
+    public static void Map(WebApplication app, UpdateManager updates)
     {
-        app.MapGet("/api/updates", (Microsoft.AspNetCore.Http.HttpContext ctx) => { Admin(ctx); return Microsoft.AspNetCore.Http.Results.Ok(updates.Status()); });
-        app.MapPut("/api/updates", (UpdateOptions input, Microsoft.AspNetCore.Http.HttpContext ctx) => { Admin(ctx); updates.Save(input); return Microsoft.AspNetCore.Http.Results.Ok(updates.Status()); });
-        app.MapPost("/api/updates/check", async (Microsoft.AspNetCore.Http.HttpContext ctx) => { Admin(ctx); await updates.Check(ctx.RequestAborted); return Microsoft.AspNetCore.Http.Results.Ok(updates.Status()); });
-        app.MapGet("/api/updates/ready", (Microsoft.AspNetCore.Http.HttpContext ctx) =>
+        app.MapGet("/api/updates", (HttpContext ctx) => { Admin(ctx); return Results.Ok(updates.Status()); });
+        app.MapPut("/api/updates", (UpdateOptions input, HttpContext ctx) => { Admin(ctx); updates.Save(input); return Results.Ok(updates.Status()); });
+        app.MapPost("/api/updates/check", async (HttpContext ctx) => { Admin(ctx); await updates.Check(ctx.RequestAborted); return Results.Ok(updates.Status()); });
+        app.MapGet("/api/updates/ready", (HttpContext ctx) =>
         {
             Admin(ctx);
             lock (updates.sync)
             {
                 if (updates.envelope is null || updates.release is null) throw new DomainError("Önce yeni ve imzası doğrulanmış bir sürüm kontrol edin.", 409);
-                return Microsoft.AspNetCore.Http.Results.Ok(new { envelope = updates.envelope });
+                return Results.Ok(new { envelope = updates.envelope });
             }
         });
     }
