@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Microsoft.Data.Sqlite;
 
 internal sealed class MaintenanceGate
@@ -48,7 +49,7 @@ internal record BackupState(string? LastSuccess = null, string? LastFile = null,
 
 internal sealed class BackupManager
 {
-    private static readonly System.Text.Json.JsonSerializerOptions Json = new(System.Text.Json.JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     private readonly Store db;
     private readonly string dataDir;
     private readonly string statePath;
@@ -79,7 +80,7 @@ internal sealed class BackupManager
     public BackupOptions Options()
     {
         return db.One("SELECT value FROM settings WHERE key='backupOptions'")?.GetValueOrDefault("value") is string json
-            ? System.Text.Json.JsonSerializer.Deserialize<BackupOptions>(json, Json) ?? new BackupOptions()
+            ? JsonSerializer.Deserialize<BackupOptions>(json, Json) ?? new BackupOptions()
             : new BackupOptions();
     }
 
@@ -89,7 +90,7 @@ internal sealed class BackupManager
         {
             return !File.Exists(statePath)
                 ? new BackupState()
-                : System.Text.Json.JsonSerializer.Deserialize<BackupState>(File.ReadAllText(statePath), Json) ?? new BackupState();
+                : JsonSerializer.Deserialize<BackupState>(File.ReadAllText(statePath), Json) ?? new BackupState();
         }
         catch
         {
@@ -100,7 +101,7 @@ internal sealed class BackupManager
     private void State(BackupState value)
     {
         var temp = statePath + ".tmp";
-        File.WriteAllText(temp, System.Text.Json.JsonSerializer.Serialize(value, Json));
+        File.WriteAllText(temp, JsonSerializer.Serialize(value, Json));
         // Written beside the target and moved over it, so readers never see a half-written status
         // file.
         File.Move(temp, statePath, true);
@@ -181,12 +182,12 @@ internal sealed class BackupManager
         db.Write((c, tx) =>
         {
             var current = DocumentFeatures.One(c, tx, "SELECT value FROM settings WHERE key='backupOptions'")?.GetValueOrDefault("value") is string json
-                ? System.Text.Json.JsonSerializer.Deserialize<BackupOptions>(json, Json) ?? new BackupOptions()
+                ? JsonSerializer.Deserialize<BackupOptions>(json, Json) ?? new BackupOptions()
                 : new BackupOptions();
             // Optimistic check: the client must send the stored Version, and the stored value is
             // then raised by one.
             if (current.Version != options.Version) throw new DomainError("Yedek ayarları değişti. Ekranı yenileyin.", 409);
-            Store.Execute(c, tx, "INSERT INTO settings(key,value) VALUES('backupOptions',$json) ON CONFLICT(key) DO UPDATE SET value=excluded.value", ("$json", System.Text.Json.JsonSerializer.Serialize(options with { Version = current.Version + 1 }, Json)));
+            Store.Execute(c, tx, "INSERT INTO settings(key,value) VALUES('backupOptions',$json) ON CONFLICT(key) DO UPDATE SET value=excluded.value", ("$json", JsonSerializer.Serialize(options with { Version = current.Version + 1 }, Json)));
         });
     }
 

@@ -25,8 +25,8 @@ internal static class DataSyncFeatures
         db.Execute("CREATE TRIGGER IF NOT EXISTS sync_payments_DELETE_ticket AFTER DELETE ON payments BEGIN INSERT INTO dataChanges(entity,record) VALUES('tickets',CAST(OLD.ticketId AS TEXT)); END;");
         db.Execute("CREATE TRIGGER IF NOT EXISTS sync_paymentRefunds_DELETE_payment AFTER DELETE ON paymentRefunds BEGIN INSERT INTO dataChanges(entity,record) VALUES('payments',CAST(OLD.paymentId AS TEXT)); END;");
     }
-    public static void Map(Microsoft.AspNetCore.Builder.WebApplication app, Store db, BackupManager backups, LicenseManager licenses)
-    => app.MapGet("/api/data/delta", (long after, Microsoft.AspNetCore.Http.HttpContext ctx) =>
+    public static void Map(WebApplication app, Store db, BackupManager backups, LicenseManager licenses)
+    => app.MapGet("/api/data/delta", (long after, HttpContext ctx) =>
         {
             var current = db.Revision;
             // The cursor is read once, so changes logged after it wait for the next call.

@@ -1,3 +1,5 @@
+using System.Buffers.Binary;
+using System.Text.Json;
 using Microsoft.Win32;
 using Microsoft.Data.Sqlite;
 using BrideRio.Licensing;
@@ -172,13 +174,13 @@ internal record LoginAppearanceOptions
 internal static class LoginAppearanceFeatures
 {
     const string DefaultBackground = "/service-workshop-bg.webp";
-    static readonly System.Text.Json.JsonSerializerOptions Json = new(System.Text.Json.JsonSerializerDefaults.Web);
+    static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
     public static LoginAppearanceOptions Read(Store db)
     {
         var row = db.One("SELECT value FROM settings WHERE key='loginAppearance'");
         return row?["value"] is string value
-            ? System.Text.Json.JsonSerializer.Deserialize<LoginAppearanceOptions>(value, Json) ?? new()
+            ? JsonSerializer.Deserialize<LoginAppearanceOptions>(value, Json) ?? new()
             : new();
     }
 
@@ -200,12 +202,12 @@ internal static class LoginAppearanceFeatures
             {
                 var row = DocumentFeatures.One(c, tx, "SELECT value FROM settings WHERE key='loginAppearance'");
                 var current = row?["value"] is string value
-                    ? System.Text.Json.JsonSerializer.Deserialize<LoginAppearanceOptions>(value, Json) : new();
+                    ? JsonSerializer.Deserialize<LoginAppearanceOptions>(value, Json) : new();
                 // Optimistic concurrency: the client sends the version it last read. If it read 3,
                 // the save stores 4, and a second admin still sending 3 gets 409.
                 if (current!.Version != input.Version) throw new DomainError("Arka plan başka bir yönetici tarafından değiştirildi. Sayfayı yenileyin.", 409);
                 Store.Execute(c, tx, "INSERT INTO settings(key,value) VALUES('loginAppearance',$value) ON CONFLICT(key) DO UPDATE SET value=excluded.value",
-                    ("$value", System.Text.Json.JsonSerializer.Serialize(input with { Version = current.Version + 1 }, Json)));
+                    ("$value", JsonSerializer.Serialize(input with { Version = current.Version + 1 }, Json)));
                 Store.Execute(c, tx, "INSERT INTO activity(userId,title,detail,createdAt) VALUES($user,'Giriş arka planı güncellendi',$detail,$now)",
                     ("$user", user["id"]), ("$detail", input.BackgroundDataUrl.Length == 0 ? "Varsayılan görsele dönüldü" : "Özel görsel kaydedildi"), ("$now", DateTime.UtcNow.ToString("O")));
             });
@@ -257,8 +259,8 @@ internal static class LoginAppearanceFeatures
                 || !bytes.AsSpan(12, 4).SequenceEqual("IHDR"u8)) return (0, 0);
             // These are read as signed ints, so values above int.MaxValue come back negative and
             // fail the caller's < 1 check.
-            return (System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(16, 4)),
-                    System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(20, 4)));
+            return (BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(16, 4)),
+                    BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(20, 4)));
         }
         if (bytes.Length < 4 || bytes[0] != 0xff || bytes[1] != 0xd8) return (0, 0);
         var index = 2;
@@ -275,7 +277,7 @@ internal static class LoginAppearanceFeatures
             // marker.
             if (marker is >= 0xd0 and <= 0xd7 or 0x01) continue;
             if (index + 2 > bytes.Length) break;
-            var length = (int)System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(bytes.AsSpan(index, 2));
+            var length = (int)BinaryPrimitives.ReadUInt16BigEndian(bytes.AsSpan(index, 2));
             // The length counts its own 2 bytes, so index+length is the next marker's 0xFF.
             if (length < 2 || index + length > bytes.Length) break;
             // SOF markers carry the frame size; C4, C8 and CC share the range but are not frames.
@@ -284,8 +286,8 @@ internal static class LoginAppearanceFeatures
             if (marker is 0xc0 or 0xc1 or 0xc2 or 0xc3 or 0xc5 or 0xc6 or 0xc7 or 0xc9 or 0xca or 0xcb or 0xcd or 0xce or 0xcf)
             {
                 if (length < 8) return (0, 0);
-                return (System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(bytes.AsSpan(index + 5, 2)),
-                        System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(bytes.AsSpan(index + 3, 2)));
+                return (BinaryPrimitives.ReadUInt16BigEndian(bytes.AsSpan(index + 5, 2)),
+                        BinaryPrimitives.ReadUInt16BigEndian(bytes.AsSpan(index + 3, 2)));
             }
             index += length;
         }

@@ -44,7 +44,7 @@ END;
 	/// </summary>
 	static long Amount(decimal value) { if (value <= 0 || value > 10000000 || decimal.Round(value, 2) != value) throw new DomainError("Tutar sıfırdan büyük ve en fazla iki ondalıklı olmalı.", 400); return decimal.ToInt64(value * 100); }
 	public static void Method(string value) { if (value != "Nakit" && value != "Kredi kartı" && value != "Havale / EFT") throw new DomainError("Geçersiz ödeme yöntemi.", 400); }
-	public static void Map(Microsoft.AspNetCore.Builder.WebApplication app, Store db) {
+	public static void Map(WebApplication app, Store db) {
 		app.MapPost("/api/payments", (PaymentInput input, HttpContext ctx) => {
 			input = BusinessText.Normalize(input);
 			// All input is checked before the transaction opens.
